@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -54,9 +55,9 @@ public partial class App : Application
         // Only the Shutdown call at the end of ExitAsync ends it.
         desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-        var apiOptions = new ApiOptions();
-        var httpClient = new HttpClient();
         var paths = new AppPaths();
+        var apiOptions = LoadApiOptions(paths);
+        var httpClient = new HttpClient();
         var store = new JsonSettingsStore(paths);
         var tokenStore = new ProtectedTokenStore(paths);
         var credentialStore = new ProtectedCredentialStore(paths);
@@ -72,6 +73,16 @@ public partial class App : Application
             DataContext = _viewModel
         };
         desktop.MainWindow = _mainWindow;
+        // With OnExplicitShutdown a closed window would be gone for good, so closing only hides it
+        // until ExitAsync allows the close.
+        _mainWindow.Closing += (_, e) =>
+        {
+            if (!CanCloseMainWindow)
+            {
+                e.Cancel = true;
+                HideMainWindow();
+            }
+        };
         MacMiniaturizeButton.EnsureDockIconVisible();
 
         CreateApplicationMenu();
@@ -123,6 +134,18 @@ public partial class App : Application
     }
 
     internal bool CanCloseMainWindow => _allowExit;
+
+    /// <summary>
+    /// An optional api.json beside settings.json points the app at other hosts; without it the
+    /// defaults stand.
+    /// </summary>
+    private static ApiOptions LoadApiOptions(AppPaths paths)
+    {
+        var file = Path.Combine(paths.AppDirectory, "api.json");
+        return File.Exists(file)
+            ? JsonSerializer.Deserialize<ApiOptions>(File.ReadAllText(file), new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? new ApiOptions()
+            : new ApiOptions();
+    }
 
     internal void ShowMainWindow()
     {
@@ -314,7 +337,7 @@ public partial class App : Application
         appMenu.Menu.Items.Add(exit);
         nativeMenu.Items.Add(appMenu);
 
-        SetMenu(this, nativeMenu);
+        NativeMenu.SetMenu(this, nativeMenu);
     }
 
     private void CreateTrayIcon()

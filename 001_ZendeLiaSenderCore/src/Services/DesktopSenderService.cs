@@ -304,7 +304,7 @@ message => JSON.stringify((() => {
                 null,
                 new PageWaitForFunctionOptions { Timeout = 15_000 });
         }
-        catch (Microsoft.Playwright.TimeoutException exception)
+        catch (TimeoutException exception)
         {
             throw new InvalidOperationException(
                 "Could not connect to the P2P service. Check your internet connection and try again.",
@@ -736,7 +736,6 @@ args => JSON.stringify((() => {
             await Task.Delay(750, cancellationToken);
         }
 
-        // Fully qualified because Microsoft.Playwright.TimeoutException is also in scope.
         throw new System.TimeoutException("The sender is still waiting for the receiver acknowledgement.");
     }
 

@@ -3,7 +3,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZendeLia.Sender.Core.Interop;
 using ZendeLia.Sender.Core.Models;
 using ZendeLia.Sender.Core.Services;
 using System;

@@ -3,13 +3,65 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using ZendeLia.Sender.App.ViewModels;
 using System.Runtime.Versioning;
 
 namespace ZendeLia.Sender.App.Views;
 
 public partial class MainWindow : Window
 {
+    private async void ExitApp_Click(object? sender, RoutedEventArgs e)
+    {
+        if (Application.Current is App app)
+        {
+            await app.ExitAsync();
+        }
+    }
+
+    /// <summary>
+    /// Opens the picker of this window, so the dialog is owned by it, and queues the chosen files.
+    /// </summary>
+    private async void ChooseFiles_Click(object? sender, RoutedEventArgs e)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Choose files",
+            AllowMultiple = true
+        });
+        await AddPathsAsync(files);
+    }
+
+    private void Files_DragOver(object? sender, DragEventArgs e)
+    {
+        e.DragEffects = e.DataTransfer.Contains(DataFormat.File) ? DragDropEffects.Copy : DragDropEffects.None;
+    }
+
+    /// <summary>
+    /// Dropped files and folders alike are handed on; the view model zips folders when it sends.
+    /// </summary>
+    private async void Files_Drop(object? sender, DragEventArgs e)
+    {
+        await AddPathsAsync(e.DataTransfer.TryGetFiles() ?? []);
+    }
+
+    /// <summary>
+    /// The view model checks sign-in, the license and the automatic-sending setting itself.
+    /// </summary>
+    private async Task AddPathsAsync(IEnumerable<IStorageItem> items)
+    {
+        var paths = items
+            .Select(item => item.TryGetLocalPath())
+            .OfType<string>()
+            .ToList();
+        if (paths.Count > 0 && DataContext is MainWindowViewModel viewModel)
+        {
+            await viewModel.AddPathsAsync(paths, sendImmediately: true);
+        }
+    }
+
     /// <summary>
     /// Builds one receiver row. Bindings resolve by name against the row's data context, so "Name"
     /// and "StatusText" must match the item's properties; a mismatch fails at runtime, not at

@@ -50,21 +50,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Starts loading the view model's initial state only once the window is open, so the state
-    /// loads after the window's visual tree exists.
+    /// The macOS miniaturise button needs the native window, which exists once the window is open.
     /// </summary>
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
-
-        // Loading starts only if the view model is already the DataContext when the window opens;
-        // a DataContext assigned later does not trigger it here.
-        if (DataContext is MainWindowViewModel viewModel)
-        {
-            // The task is deliberately not awaited so that opening the window is not held up; any
-            // outcome is left to the view model.
-            _ = viewModel.LoadInitialStateAsync();
-        }
+        MacMiniaturizeButton.Install(this);
     }
 
     /// <summary>
@@ -680,7 +671,7 @@ public partial class MainWindow : Window
                                                 [!ItemsControl.ItemsSourceProperty] = new Binding("Recipients"),
                                                 [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedRecipient") { Mode = BindingMode.TwoWay },
                                                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                                                ItemTemplate = new FuncDataTemplate<object>((item, _) => BuildRecipientItem(item))
+                                                ItemTemplate = new FuncDataTemplate<object>((item, _) => BuildReceiverItem())
                                             },
                                             new Button
                                             {
@@ -911,7 +902,7 @@ public partial class MainWindow : Window
                                                     Content = new ItemsControl
                                                     {
                                                         [!ItemsControl.ItemsSourceProperty] = new Binding("QueuedFiles"),
-                                                        ItemTemplate = new FuncDataTemplate<object>((item, _) => BuildQueuedFileItem(item))
+                                                        ItemTemplate = new FuncDataTemplate<object>((item, _) => BuildTransferItem())
                                                     }
                                                 }
                                             }
@@ -1110,7 +1101,7 @@ public partial class MainWindow : Window
                                     Content = new ItemsControl
                                     {
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("ChatMessages"),
-                                        ItemTemplate = new FuncDataTemplate<object>((item, _) => BuildChatMessageItem(item))
+                                        ItemTemplate = new FuncDataTemplate<object>((item, _) => BuildChatMessageItem())
                                     }
                                 }
                             }
