@@ -1,4 +1,9 @@
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using ZendeLia.Sender.App.Views;
 
 namespace ZendeLia.Sender.Tests;
 
@@ -53,5 +58,34 @@ public sealed class PreferencesAndQueueTests(StubServer stub)
         viewModel.ClearQueueCommand.Execute(null);
         Assert.Empty(viewModel.QueuedFiles);
         Assert.Equal("Queue cleared.", viewModel.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task Files_and_folders_dropped_on_the_send_page_are_queued()
+    {
+        TestSetup.UseNewAppFolder();
+        var source = Directory.CreateTempSubdirectory("sender-drop-").FullName;
+        var file = Path.Combine(source, "dropped.txt");
+        await File.WriteAllTextAsync(file, "dropped");
+        var folder = Directory.CreateDirectory(Path.Combine(source, "Scans")).FullName;
+        var viewModel = TestSetup.CreateViewModel(stub.Options);
+        await viewModel.InitializeAsync([]);
+        viewModel.Username = StubServer.Username;
+        viewModel.Password = StubServer.Password;
+        await viewModel.SignInCommand.ExecuteAsync(null);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(new Uri(file)))!));
+        data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFolderFromPathAsync(new Uri(folder)))!));
+        var point = new Point(window.Bounds.Width / 2, 450);
+        window.DragDrop(point, RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+        window.DragDrop(point, RawDragEventType.DragOver, data, DragDropEffects.Copy);
+        window.DragDrop(point, RawDragEventType.Drop, data, DragDropEffects.Copy);
+        await TestSetup.WaitUntilAsync(() => viewModel.QueuedFiles.Count == 2);
+
+        Assert.Equal(["dropped.txt", "Scans.zip"], viewModel.QueuedFiles.Select(item => item.Name));
+        window.Close();
     }
 }
