@@ -99,9 +99,9 @@ public sealed class SenderServiceTests(StubServer stub, StartedSender sender) : 
     [Fact]
     public async Task Chat_goes_to_a_receiver_and_a_receiver_chat_comes_back()
     {
-        await sender.Service.SendChatMessageAsync("Office PC", "  hello receiver  ");
+        await sender.Service.SendChatMessageAsync("Laptop", "  hello receiver  ");
         var line = await stub.WaitForOutputAsync("hello receiver");
-        Assert.Matches("^(Office PC|Laptop) got a chat from JALDEVIO Sender: hello receiver$", line);
+        Assert.Equal("Laptop got a chat from JALDEVIO Sender: hello receiver", line);
 
         await stub.SendLineAsync("Laptop: hello sender");
         await TestSetup.WaitUntilAsync(() =>
