@@ -15,10 +15,12 @@ public sealed class FilePreparationTests
         File.WriteAllText(file, "abc");
         var folder = Directory.CreateDirectory(Path.Combine(source, "Holiday")).FullName;
         File.WriteAllText(Path.Combine(folder, "b.txt"), "b");
+        var sameName = Directory.CreateDirectory(Path.Combine(source, "more", "Holiday")).FullName;
+        File.WriteAllText(Path.Combine(sameName, "c.txt"), "c");
 
-        var prepared = new FilePreparationService(paths).Prepare([$" \"{file}\" ", folder, Path.Combine(source, "gone"), "  "]);
+        var prepared = new FilePreparationService(paths).Prepare([$" \"{file}\" ", folder, sameName, Path.Combine(source, "gone"), "  "]);
 
-        Assert.Equal(2, prepared.Count);
+        Assert.Equal(3, prepared.Count);
         Assert.Equal((file, "a.txt", 3L, false), (prepared[0].Path, prepared[0].DisplayName, prepared[0].Size, prepared[0].IsTemporary));
         var zip = prepared[1];
         Assert.True(zip.IsTemporary);
@@ -27,6 +29,12 @@ public sealed class FilePreparationTests
         using (var archive = ZipFile.OpenRead(zip.Path))
         {
             Assert.Equal("Holiday/b.txt", archive.Entries.Single(entry => entry.Name.Length > 0).FullName);
+        }
+
+        // A folder of the same name from another parent gets an archive of its own.
+        using (var archive = ZipFile.OpenRead(prepared[2].Path))
+        {
+            Assert.Equal("Holiday/c.txt", archive.Entries.Single(entry => entry.Name.Length > 0).FullName);
         }
 
         // Disposing removes only the temporary archive, never the user's file.

@@ -1,3 +1,4 @@
+using Microsoft.Playwright;
 using ZendeLia.Sender.Core.Models;
 using ZendeLia.Sender.Core.Services;
 
@@ -124,6 +125,35 @@ public sealed class SenderServiceTests(StubServer stub, StartedSender sender) : 
             () => service.StartAsync(session, new SenderAppSettings()));
 
         Assert.Equal("Could not connect to the P2P service. Check your internet connection and try again.", error.Message);
+
+        // Signed in again, the next start connects.
+        var auth = new AuthenticationService(
+            new HttpClient(), stub.Options, new ProtectedTokenStore(sender.Paths), new ProtectedCredentialStore(sender.Paths));
+        await service.StartAsync(await auth.LoginAsync(StubServer.Username, StubServer.Password), new SenderAppSettings());
+        Assert.True(service.IsRunning);
+    }
+
+    [Fact]
+    public async Task A_send_page_that_could_not_be_reached_is_opened_again_on_the_next_start()
+    {
+        var later = new StubServer();
+        await using var service = new DesktopSenderService(later.Options);
+        await Assert.ThrowsAsync<PlaywrightException>(
+            () => service.StartAsync(new AuthSession { Token = "none", Username = StubServer.Username }, new SenderAppSettings()));
+
+        await later.InitializeAsync();
+        try
+        {
+            var auth = new AuthenticationService(
+                new HttpClient(), later.Options, new ProtectedTokenStore(sender.Paths), new ProtectedCredentialStore(sender.Paths));
+            await service.StartAsync(await auth.LoginAsync(StubServer.Username, StubServer.Password), new SenderAppSettings());
+
+            Assert.Equal(2, (await service.RefreshRecipientsAsync()).Count);
+        }
+        finally
+        {
+            await later.DisposeAsync();
+        }
     }
 
     /// <summary>

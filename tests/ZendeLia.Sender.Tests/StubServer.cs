@@ -19,11 +19,12 @@ public sealed class StubServer : IAsyncLifetime
     private Process? _process;
 
     public string ReceiversRoot { get; } = Directory.CreateTempSubdirectory("sender-receivers-").FullName;
-    public ApiOptions Options { get; private set; } = new();
+    public ApiOptions Options { get; }
 
-    public string FolderOf(string receiverName) => Path.Combine(ReceiversRoot, receiverName);
-
-    public async ValueTask InitializeAsync()
+    /// <summary>
+    /// The port is chosen here, so the stub's address is known before it starts.
+    /// </summary>
+    public StubServer()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -31,6 +32,13 @@ public sealed class StubServer : IAsyncLifetime
         listener.Stop();
         var baseUrl = $"http://127.0.0.1:{port}";
         Options = new ApiOptions { ApiBaseUrl = baseUrl + "/api/", P2PFrontendUrl = baseUrl };
+    }
+
+    public string FolderOf(string receiverName) => Path.Combine(ReceiversRoot, receiverName);
+
+    public async ValueTask InitializeAsync()
+    {
+        var baseUrl = Options.P2PFrontendUrl;
 
         // The stub is built beside the tests: stubs/StubServer/bin/<configuration>/<framework>/.
         var framework = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));

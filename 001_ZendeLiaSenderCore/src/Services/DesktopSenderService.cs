@@ -47,7 +47,17 @@ public sealed class DesktopSenderService : IAsyncDisposable
         _settings = settings;
 
         var page = await EnsurePageAsync(cancellationToken);
-        await WaitForSignalingConnectedAsync(page, cancellationToken);
+        try
+        {
+            await WaitForSignalingConnectedAsync(page, cancellationToken);
+        }
+        catch
+        {
+            // A page whose signaling never connected is not kept either.
+            await DisposeBrowserArtifactsAsync();
+            throw;
+        }
+
         await RefreshRecipientsAsync(cancellationToken);
     }
 
@@ -198,8 +208,18 @@ message => JSON.stringify((() => {
         // case-insensitively.
         var url = BuildSendCandidateUrls().First();
         StatusMessage?.Invoke($"Opening sender route: {url}");
-        await NavigateToSendRouteAsync(_page, url, cancellationToken);
-        await InstallNativeChatBridgeAsync(_page, cancellationToken);
+        try
+        {
+            await NavigateToSendRouteAsync(_page, url, cancellationToken);
+            await InstallNativeChatBridgeAsync(_page, cancellationToken);
+        }
+        catch
+        {
+            // A page that never became ready is not kept, so the next call opens the route again.
+            await DisposeBrowserArtifactsAsync();
+            throw;
+        }
+
         StartChatPolling(_page);
         return _page;
     }

@@ -42,7 +42,15 @@ public sealed class FilePreparationService
             if (Directory.Exists(normalizedPath))
             {
                 var folderName = new DirectoryInfo(normalizedPath).Name;
-                var zipPath = Path.Combine(_paths.TempDirectory, $"{SanitizeName(folderName)}-{DateTime.UtcNow:yyyyMMddHHmmss}.zip");
+                var zipName = $"{SanitizeName(folderName)}-{DateTime.UtcNow:yyyyMMddHHmmss}";
+                var zipPath = Path.Combine(_paths.TempDirectory, $"{zipName}.zip");
+                // A folder of the same name prepared earlier in this call keeps its archive; this
+                // one gets a numbered name.
+                for (var number = 2; prepared.Any(file => file.Path == zipPath); number++)
+                {
+                    zipPath = Path.Combine(_paths.TempDirectory, $"{zipName}-{number}.zip");
+                }
+
                 // CreateFromDirectory throws if the target exists, so a leftover file with the
                 // same name is removed first.
                 if (File.Exists(zipPath))
@@ -50,7 +58,17 @@ public sealed class FilePreparationService
                     File.Delete(zipPath);
                 }
                 // The folder itself becomes the top entry inside the archive.
-                ZipFile.CreateFromDirectory(normalizedPath, zipPath, CompressionLevel.Fastest, includeBaseDirectory: true);
+                try
+                {
+                    ZipFile.CreateFromDirectory(normalizedPath, zipPath, CompressionLevel.Fastest, includeBaseDirectory: true);
+                }
+                catch
+                {
+                    // The caller gets no list, so archives already made in this call are removed.
+                    prepared.ForEach(file => file.Dispose());
+                    throw;
+                }
+
                 prepared.Add(new PreparedSendFile
                 {
                     Path = zipPath,
