@@ -33,6 +33,7 @@ public partial class App : Application
     private MainWindowViewModel? _viewModel;
     private SingleInstanceBridge? _singleInstanceBridge;
     private bool _manualOpenRequested;
+    private bool _startupHandled;
     private bool _allowExit;
     private bool _isExiting;
     internal static bool IsMacOS => RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
@@ -101,6 +102,13 @@ public partial class App : Application
         // settings and authentication.
         _mainWindow.Opened += async (_, _) =>
         {
+            // Opened is raised on every show, and the start-up work runs on the first one only.
+            if (_startupHandled)
+            {
+                return;
+            }
+
+            _startupHandled = true;
             if (startupArguments.Length > 0 && !_manualOpenRequested)
             {
                 HideMainWindow();

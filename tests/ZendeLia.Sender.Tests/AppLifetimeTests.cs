@@ -52,4 +52,36 @@ public sealed class AppLifetimeTests(StubServer stub)
         await app.ExitAsync();
         Assert.True(exited);
     }
+
+    [AvaloniaFact]
+    public async Task Files_passed_at_start_are_queued_once_however_often_the_window_is_shown()
+    {
+        TestSetup.UseNewAppFolder();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("sender-start-").FullName, "start.txt");
+        await File.WriteAllTextAsync(file, "start");
+        var app = new App.App();
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = [file] };
+        app.ApplicationLifetime = lifetime;
+        app.OnFrameworkInitializationCompleted();
+        var window = lifetime.MainWindow!;
+        var viewModel = (MainWindowViewModel)window.DataContext!;
+        try
+        {
+            window.Show();
+            await TestSetup.WaitUntilAsync(() => viewModel.QueuedFiles.Count == 1);
+            Assert.False(window.IsVisible);
+
+            // The user clears the queue, then opens the window from the tray.
+            viewModel.ClearQueueCommand.Execute(null);
+            app.ShowMainWindow();
+            await Task.Delay(1000);
+
+            Assert.True(window.IsVisible);
+            Assert.Empty(viewModel.QueuedFiles);
+        }
+        finally
+        {
+            await app.ExitAsync();
+        }
+    }
 }

@@ -649,6 +649,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
 
         await ApplySignedInSessionAsync(refreshedSession, startEngine: false);
+        // Polling stopped above resumes with the new session. It refreshes once the engine runs.
+        if (HasUsableP2PLicense)
+        {
+            StartRecipientPolling();
+        }
     }
 
     private void SetSignedOutAfterExpiredSession()

@@ -69,7 +69,9 @@ public partial class MainWindow : Window
         var iconUri = SenderBranding.Icon.GetUri(useDarkIcon);
         // AssetLoader.Open throws if the URI does not resolve to an embedded asset, so the
         // branding URIs must point at packaged resources.
-        Icon = new WindowIcon(AssetLoader.Open(iconUri));
+        // WindowIcon reads the stream at once, so it is closed here.
+        using var iconStream = AssetLoader.Open(iconUri);
+        Icon = new WindowIcon(iconStream);
     }
 
     /// <summary>
