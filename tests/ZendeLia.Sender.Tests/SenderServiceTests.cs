@@ -18,9 +18,7 @@ public sealed class StartedSender(StubServer stub) : IAsyncLifetime
     {
         TestSetup.UseNewAppFolder();
         Paths = new AppPaths();
-        var auth = new AuthenticationService(
-            new HttpClient(), stub.Options, new ProtectedTokenStore(Paths), new ProtectedCredentialStore(Paths));
-        var session = await auth.LoginAsync(StubServer.Username, StubServer.Password);
+        var session = await stub.LoginAsync(Paths);
         Service.ChatMessageReceived += message =>
         {
             lock (ChatMessages)
@@ -127,9 +125,7 @@ public sealed class SenderServiceTests(StubServer stub, StartedSender sender) : 
         Assert.Equal("Could not connect to the P2P service. Check your internet connection and try again.", error.Message);
 
         // Signed in again, the next start connects.
-        var auth = new AuthenticationService(
-            new HttpClient(), stub.Options, new ProtectedTokenStore(sender.Paths), new ProtectedCredentialStore(sender.Paths));
-        await service.StartAsync(await auth.LoginAsync(StubServer.Username, StubServer.Password), new SenderAppSettings());
+        await service.StartAsync(await stub.LoginAsync(sender.Paths), new SenderAppSettings());
         Assert.True(service.IsRunning);
     }
 
@@ -144,9 +140,7 @@ public sealed class SenderServiceTests(StubServer stub, StartedSender sender) : 
         await later.InitializeAsync();
         try
         {
-            var auth = new AuthenticationService(
-                new HttpClient(), later.Options, new ProtectedTokenStore(sender.Paths), new ProtectedCredentialStore(sender.Paths));
-            await service.StartAsync(await auth.LoginAsync(StubServer.Username, StubServer.Password), new SenderAppSettings());
+            await service.StartAsync(await later.LoginAsync(sender.Paths), new SenderAppSettings());
 
             Assert.Equal(2, (await service.RefreshRecipientsAsync()).Count);
         }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using ZendeLia.Sender.Core.Models;
+using ZendeLia.Sender.Core.Services;
 
 namespace ZendeLia.Sender.Tests;
 
@@ -35,6 +36,13 @@ public sealed class StubServer : IAsyncLifetime
     }
 
     public string FolderOf(string receiverName) => Path.Combine(ReceiversRoot, receiverName);
+
+    /// <summary>
+    /// Signs alice in at this stub, with the session and login stores in the given app folder.
+    /// </summary>
+    public Task<AuthSession> LoginAsync(AppPaths paths) =>
+        new AuthenticationService(new HttpClient(), Options, new ProtectedTokenStore(paths), new ProtectedCredentialStore(paths))
+            .LoginAsync(Username, Password);
 
     public async ValueTask InitializeAsync()
     {
