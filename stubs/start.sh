@@ -26,4 +26,4 @@ if ! stub_is_up; then
     echo "Stub server on $base (log: stubs/run/stub.log). Sign in as alice / secret."
 fi
 
-dotnet "$repo/002_ZendeLiaSenderApp/bin/Debug/net10.0/ZendeLia.Sender.App.dll" "$@" >>"$run/app.log" 2>&1 &
+dotnet "$repo/ZendeLia.Sender.App/bin/Debug/net10.0/ZendeLia.Sender.App.dll" "$@" >>"$run/app.log" 2>&1 &
