@@ -14,7 +14,7 @@ internal static class Program
     {
         // The mutex is named per session and owned from the start. A second launch forwards its
         // arguments and exits before starting the UI.
-        singleInstanceMutex = new Mutex(true, @"Local\ZendeLia.Sender.SingleInstance", out var createdNew);
+        singleInstanceMutex = new Mutex(true, SingleInstanceBridge.MutexName, out var createdNew);
         if (!createdNew)
         {
             SingleInstanceBridge.TrySendToExistingInstance(args);

@@ -845,7 +845,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             null => "Select an online receiver to chat.",
             { IsConnected: true } recipient => $"Chat with {recipient.Name}.",
-            var recipient => $"Receiver is not connected yet."
+            _ => "Receiver is not connected yet."
         };
     }
 

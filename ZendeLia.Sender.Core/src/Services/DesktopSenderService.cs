@@ -292,7 +292,7 @@ message => JSON.stringify((() => {
                 Timeout = 30_000
             });
         }
-        catch (PlaywrightException ex) when (IsNetworkIdleInterruption(ex) &&
+        catch (PlaywrightException ex) when (IsInterruptedNavigation(ex) &&
                                              !page.Url.StartsWith("chrome-error://", StringComparison.OrdinalIgnoreCase))
         {
         }
@@ -506,7 +506,6 @@ message => JSON.stringify((() => {
                            ?? recipients[0];
             }
 
-            var chosen = selected;
             var openButtons = page.Locator("button[data-bs-target=\"#peerChooserModal\"]");
         if (await openButtons.CountAsync() > 0)
         {
@@ -529,11 +528,11 @@ message => JSON.stringify((() => {
         }
 
         var candidates = await ReadRecipientCandidatesAsync(peerItems);
-        var exactMatch = RecipientSelectionPolicy.FindExactSelectableCandidate(candidates, chosen.Name);
+        var exactMatch = RecipientSelectionPolicy.FindExactSelectableCandidate(candidates, selected.Name);
 
         if (exactMatch == null)
         {
-            throw new InvalidOperationException($"No connected entry exactly matching receiver '{chosen.Name}' was found. Refresh receivers and try again.");
+            throw new InvalidOperationException($"No connected entry exactly matching receiver '{selected.Name}' was found. Refresh receivers and try again.");
         }
 
         // Index is the position within the same peerItems locator that
@@ -541,8 +540,8 @@ message => JSON.stringify((() => {
         // select the wrong entry.
         await peerItems.Nth(exactMatch.Index).ClickAsync(new LocatorClickOptions { Timeout = 10_000 });
         await ClosePeerChooserModalAsync(page, cancellationToken);
-        StatusMessage?.Invoke($"Selected receiver: {chosen.Name}");
-        return chosen.Name;
+        StatusMessage?.Invoke($"Selected receiver: {selected.Name}");
+        return selected.Name;
     }
 
         /// <summary>
@@ -901,7 +900,7 @@ args => JSON.stringify((() => {
                ex.Message.Contains("browser has not been found", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IsNetworkIdleInterruption(PlaywrightException ex)
+    private static bool IsInterruptedNavigation(PlaywrightException ex)
     {
         return ex.Message.Contains("is interrupted by another navigation", StringComparison.OrdinalIgnoreCase) ||
                ex.Message.Contains("net::ERR_ABORTED", StringComparison.OrdinalIgnoreCase);
